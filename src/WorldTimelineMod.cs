@@ -7,6 +7,8 @@
  * behaviour stays the same whichever one the player uses. Per-frame errors are caught and logged
  * through a shared five-second throttle.
  */
+[assembly: MelonLoader.MelonInfo(typeof(WorldTimeline.WorldTimelineMod), "World Timeline", "1.1.0", "World Timeline developers")]
+
 namespace WorldTimeline
 {
     using System;

@@ -1,10 +1,25 @@
 /*
  * Stand-in for the MelonLoader mod loader, not the real one: the mod base class, its logger and
- * the user-data folder. Log lines are written to standard output.
+ * the user-data folder, and the registration attribute. Log lines are written to standard output.
  */
 namespace MelonLoader
 {
     using System;
+
+    /// <summary>Names the mod class of an assembly; the loader finds and creates the mod through it.</summary>
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public sealed class MelonInfoAttribute : Attribute
+    {
+        public MelonInfoAttribute(Type type, string name, string version, string author, string? downloadLink = null)
+        {
+            SystemType = type;
+            Name = name;
+        }
+
+        public Type SystemType { get; }
+
+        public string Name { get; }
+    }
 
     /// <summary>Base class of a mod; the loader calls these at start, each frame and at quit.</summary>
     public abstract class MelonMod
