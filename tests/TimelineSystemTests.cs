@@ -10,10 +10,12 @@ namespace WorldTimeline.Tests
     using Xunit;
     using Mode = WorldTimeline.TimelineSystem.TimelineMode;
 
-    public sealed class TimelineSystemTests : LevelTest
+    public sealed class TimelineSystemTests : LevelTest, IDisposable
     {
         private readonly TimelineSystem _timeline = new();
         private readonly string _path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".wtl");
+
+        public void Dispose() => File.Delete(_path);
 
         /// <summary>Records one frame per 0.05 s tick, with the body's x at the frame index.</summary>
         private void Record(Rigidbody rb, int frames)
