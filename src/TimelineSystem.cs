@@ -514,7 +514,7 @@ public sealed class TimelineSystem
         }
 
         // Closest bodies first, so the 1000-body cap keeps the action and drops ambient junk.
-        candidates.Sort(delegate (Candidate a, Candidate b) { return a.Distance.CompareTo(b.Distance); });
+        candidates.Sort((a, b) => a.Distance.CompareTo(b.Distance));
 
         // The nearest candidates fill whatever room remains under MaxBodies; the rest are dropped.
         for (int i = 0; i < candidates.Count && _tracks.Count < MaxBodies; i++)
@@ -866,12 +866,12 @@ public sealed class TimelineSystem
                     throw new InvalidDataException("Unsupported clip version: " + version);
                 }
 
-                float sample = reader.ReadSingle();
+                float sampleRate = reader.ReadSingle();
                 // The tolerance absorbs float rounding; any other rate is refused because Apply
                 // assumes 20 Hz.
-                if (Math.Abs(sample - SampleRate) > 0.01f)
+                if (Math.Abs(sampleRate - SampleRate) > 0.01f)
                 {
-                    throw new InvalidDataException("Unsupported sample rate: " + sample);
+                    throw new InvalidDataException("Unsupported sample rate: " + sampleRate);
                 }
 
                 frames = reader.ReadInt32();
