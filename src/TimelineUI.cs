@@ -115,7 +115,7 @@ namespace WorldTimeline
 
                 // The mode text turns red while recording and is accent-coloured otherwise, and it
                 // is set every draw so it follows state changes.
-                _mode!.normal.textColor = timeline.IsRecording ? Danger : Accent;
+                _mode.normal.textColor = timeline.IsRecording ? Danger : Accent;
                 GUI.Label(modeRect, timeline.ModeLabel, _mode);
 
                 GUI.Label(
@@ -257,7 +257,7 @@ namespace WorldTimeline
             if (GUI.Button(
                 new Rect(x, row.y, buttonWidth, row.height),
                 timeline.IsRecording ? "STOP REC" : "REC",
-                timeline.IsRecording ? _buttonDanger! : _button))
+                timeline.IsRecording ? _buttonDanger : _button))
             {
                 RecordAction?.Invoke();
             }
@@ -267,14 +267,14 @@ namespace WorldTimeline
             if (GUI.Button(
                 new Rect(x, row.y, buttonWidth, row.height),
                 timeline.Mode == TimelineSystem.TimelineMode.Playing ? "PAUSE" : "PLAY",
-                _button!))
+                _button))
             {
                 PlayAction?.Invoke();
             }
 
             x += buttonWidth + gap;
 
-            if (GUI.Button(new Rect(x, row.y, buttonWidth, row.height), "STOP", _button!))
+            if (GUI.Button(new Rect(x, row.y, buttonWidth, row.height), "STOP", _button))
             {
                 StopAction?.Invoke();
             }
@@ -283,7 +283,7 @@ namespace WorldTimeline
 
             // Loop is flipped on the timeline directly rather than through a hook, and the hot
             // style shows when it is on.
-            GUIStyle loopStyle = timeline.Loop ? _buttonHotStyle! : _button!;
+            GUIStyle loopStyle = timeline.Loop ? _buttonHotStyle : _button;
 
             if (GUI.Button(
                 new Rect(x, row.y, buttonWidth, row.height),
@@ -301,27 +301,27 @@ namespace WorldTimeline
                 // During the three-second window this button reads SURE?, and only a second click
                 // calls ClearAction. The deadline uses unscaled time so it still runs out when the
                 // game's time scale is zero.
-                if (GUI.Button(new Rect(x, row.y, buttonWidth, row.height), "SURE?", _buttonDanger!))
+                if (GUI.Button(new Rect(x, row.y, buttonWidth, row.height), "SURE?", _buttonDanger))
                 {
                     _confirmClearUntil = 0f;
                     ClearAction?.Invoke();
                 }
             }
-            else if (GUI.Button(new Rect(x, row.y, buttonWidth, row.height), "CLEAR", _button!))
+            else if (GUI.Button(new Rect(x, row.y, buttonWidth, row.height), "CLEAR", _button))
             {
                 _confirmClearUntil = Time.unscaledTime + 3.0f;
             }
 
             x += buttonWidth + gap;
 
-            if (GUI.Button(new Rect(x, row.y, buttonWidth, row.height), "SAVE", _button!))
+            if (GUI.Button(new Rect(x, row.y, buttonWidth, row.height), "SAVE", _button))
             {
                 SaveAction?.Invoke();
             }
 
             x += buttonWidth + gap;
 
-            if (GUI.Button(new Rect(x, row.y, buttonWidth, row.height), "LOAD", _button!))
+            if (GUI.Button(new Rect(x, row.y, buttonWidth, row.height), "LOAD", _button))
             {
                 LoadAction?.Invoke();
             }
