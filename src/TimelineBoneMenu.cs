@@ -120,7 +120,7 @@ namespace WorldTimeline
                 // Starts at 0 with a 0.25 s step and a 0 to 60 range. Refresh later replaces the
                 // maximum with the clip duration. Each change scrubs the timeline to the new
                 // value.
-                _playhead = _page.CreateFloat("Playhead (s)", Color.white, 0f, 0.25f, 0f, 60f, value => _timeline.ScrubTo(value));
+                _playhead = _page.CreateFloat("Playhead (s)", Color.white, 0f, 0.25f, 0f, TimelineSystem.MaxDurationSeconds, value => _timeline.ScrubTo(value));
                 _playhead.SetTooltip("Tap + or - to scrub through the clip. The value is seconds.");
                 _page.CreateFunction("Rewind to Start", Color.white, () => _timeline.ScrubTo(0f));
                 // These buttons pass raw offsets from the current playhead, such as Playhead minus
